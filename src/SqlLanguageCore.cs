@@ -45,8 +45,6 @@ public sealed class SqlLanguageCore : ILanguageCore
     ];
 }
 
-enum SqlTokenKind { Identifier, Number, String, Symbol, Eof }
-
 sealed record SqlToken(string Text, SqlTokenKind Kind, int Line, int Column);
 /// <summary>
 /// Index is the field's position within its stream's record.

@@ -1,0 +1,37 @@
+namespace SqlCore.Tests;
+
+public class TranslationTests
+{
+    private const string Sales = "STREAM sales FROM STDIN FORMAT CSV HEADER (region TEXT, units INTEGER, price REAL);\n";
+    private const string SalesRows = "region,units,price\nnorth,12,0.5\nsouth,7,0.55\nnorth,3,0.8\neast,0,1.2\nsouth,9,0.75\nnorth,4,1.1\n";
+
+    [Fact]
+    public void GroupedSelectPrintsItsRows()
+    {
+        var (output, code) = Sql.Run(Sales + "SELECT region, COUNT(*) AS lines, SUM(units) AS sold, AVG(price) FROM sales WHERE units > 0 AND region <> 'west' GROUP BY region ORDER BY sold DESC;", SalesRows);
+
+        Assert.Equal(0, code);
+        Assert.Equal([["region", "lines", "sold", "avg_price"], ["north", "3", "19", "0.8"], ["south", "2", "16", "0.65"]], Sql.Rows(output));
+    }
+
+    [Fact]
+    public void ControlFlowRunsInOrder()
+    {
+        var (output, _) = Sql.Run("""
+            DECLARE @i INTEGER = 0;
+            DECLARE @label TEXT = 'start';
+            DECLARE @total REAL;
+            PRINT @label;
+            WHILE @i < 3 DO
+              SET @i = @i + 1;
+              SET @total = @total + @i * 1.5;
+              IF @i = 2 THEN PRINT 'two'; ELSE PRINT @i; END IF;
+            END WHILE;
+            SET @label = 'done';
+            PRINT @label;
+            PRINT @total;
+            """);
+
+        Assert.Equal("start\n1\ntwo\n3\ndone\n9\n", output);
+    }
+}
