@@ -439,7 +439,7 @@ internal sealed class SqlCEmitter
             for (int index = 0; index < select.GroupBy.Count; index++)
             {
                 int fieldIndex = GetField(stream, select.GroupBy[index]);
-                string value = InputField(suffix, stream.Fields[fieldIndex]);
+                string value = (IsNumeric(stream.Fields[fieldIndex].Type) ? "(double)" : "") + InputField(suffix, stream.Fields[fieldIndex]);
                 string format = IsNumeric(stream.Fields[fieldIndex].Type) ? "%.15g" : "%s";
                 _code.AppendLine($"                (void)snprintf(__groups_{suffix}[__g_{suffix}].key[{index}], {FieldWidth}, {CString(format)}, {value});");
             }

@@ -34,4 +34,20 @@ public class TranslationTests
 
         Assert.Equal("start\n1\ntwo\n3\ndone\n9\n", output);
     }
+
+    [Fact]
+    public void GroupsByNumericAndTextKeysIntoCsv()
+    {
+        var (output, _) = Sql.Run("""
+            STREAM s FROM STDIN FORMAT TSV (n INTEGER, city TEXT, v REAL);
+            SELECT n, city, SUM(v) AS total, MIN(v), MAX(v) FROM s GROUP BY n, city ORDER BY total TO STDOUT FORMAT CSV HEADER;
+            """, "3\tParis\t1\n1\tRome\t2\n3\tParis\t4\n3\tOslo\t8\n1\tRome\t16\n");
+
+        Assert.Equal("""
+            "n","city","total","min_v","max_v"
+            "3","Paris","5","1","4"
+            "3","Oslo","8","8","8"
+            "1","Rome","18","2","16"
+            """, output.TrimEnd());
+    }
 }
