@@ -521,9 +521,9 @@ internal sealed class SqlParser
             position += symbol.Length;
             column += symbol.Length;
             // Symbols are first cut at two characters when they match a listed operator, else one
-            // character. The membership test is a substring search, so two-character symbols like
-            // "<>" and ">=" pass because they occur in the allowed-character string.
-            if (!"(),;+-*/%=<>!".Contains(symbol, StringComparison.Ordinal)) throw new LanguageSyntaxException(new($"Unexpected character '{current}'.", startLine, startColumn, "Error"));
+            // character. Only a one-character symbol is checked against the allowed characters,
+            // since every two-character one is a listed operator.
+            if (symbol.Length == 1 && !"(),;+-*/%=<>!".Contains(current)) throw new LanguageSyntaxException(new($"Unexpected character '{current}'.", startLine, startColumn, "Error"));
             tokens.Add(new(symbol, SqlTokenKind.Symbol, startLine, startColumn));
         }
         // An End sentinel is always appended, so the token list is never empty and Current can

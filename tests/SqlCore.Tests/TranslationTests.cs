@@ -50,4 +50,21 @@ public class TranslationTests
             "1","Rome","18","2","16"
             """, output.TrimEnd());
     }
+
+    [Fact]
+    public void ComparisonOperatorsLexAndFilter()
+    {
+        var (output, _) = Sql.Run("""
+            STREAM s (a INTEGER) FROM 'rows.csv' FORMAT CSV;
+            PRINT 'ge'; SELECT a FROM s WHERE a >= 3 TO STDOUT FORMAT TSV;
+            PRINT 'le'; SELECT a FROM s WHERE a <= 3 TO STDOUT FORMAT TSV;
+            PRINT 'ne'; SELECT a FROM s WHERE a != 3 TO STDOUT FORMAT TSV;
+            PRINT 'ltgt'; SELECT a FROM s WHERE a <> 3 TO STDOUT FORMAT TSV;
+            PRINT 'eq'; SELECT a FROM s WHERE a == 3 TO STDOUT FORMAT TSV;
+            """, "", ("rows.csv", "1\n2\n3\n4\n5\n"));
+
+        Assert.Equal("ge 3 4 5 le 1 2 3 ne 1 2 4 5 ltgt 1 2 4 5 eq 3", string.Join(' ', Sql.Rows(output).Select(row => row[0])));
+        var diagnostic = Sql.Fails("STREAM s FROM STDIN FORMAT CSV (a INTEGER);\nSELECT a FROM s WHERE a # 3;");
+        Assert.Equal(("Unexpected character '#'.", 2, 25), (diagnostic.Message, diagnostic.Line, diagnostic.Column));
+    }
 }
