@@ -679,6 +679,13 @@ internal sealed class SqlCEmitter
             {
                 builder.Append('!');
             }
+            else if (aliases is not null && index + 3 < tokens.Count && tokens[index + 1].Text == "(" &&
+                     aliases.TryGetValue(string.Concat(tokens.Skip(index).Take(4).Select(item => item.Text)), out var aggregate))
+            {
+                // An aggregate named by its text, such as SUM(v), takes its four tokens at once.
+                builder.Append(aggregate);
+                index += 3;
+            }
             else if (aliases is not null && aliases.TryGetValue(text, out var target))
             {
                 builder.Append(target);

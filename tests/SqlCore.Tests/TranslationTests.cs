@@ -67,4 +67,15 @@ public class TranslationTests
         var diagnostic = Sql.Fails("STREAM s FROM STDIN FORMAT CSV (a INTEGER);\nSELECT a FROM s WHERE a # 3;");
         Assert.Equal(("Unexpected character '#'.", 2, 25), (diagnostic.Message, diagnostic.Line, diagnostic.Column));
     }
+
+    [Fact]
+    public void HavingNamesAggregatesByTextOrAlias()
+    {
+        const string Select = "STREAM s FROM STDIN FORMAT CSV (k TEXT, v INTEGER);\nSELECT k, COUNT(*), SUM(v) AS total FROM s GROUP BY k HAVING ";
+
+        var (output, _) = Sql.Run(Select + "COUNT(*) > 1 AND total < 100;", "a,10\nb,5\na,20\nc,1\nc,3\nc,5\nd,60\nd,70\n");
+
+        Assert.Equal([["k", "count_a", "total"], ["a", "2", "30"], ["c", "3", "9"]], Sql.Rows(output));
+        Assert.Equal("Unknown field or variable 'MAX'.", Sql.Fails(Select + "MAX(v) > 1;").Message);
+    }
 }
