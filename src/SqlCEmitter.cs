@@ -457,7 +457,7 @@ internal sealed class SqlCEmitter
                 if (!projection.IsStar)
                 {
                     int fieldIndex = GetField(stream, projection.Argument!);
-                    if (stream.Fields[fieldIndex].Type == "TEXT")
+                    if (fieldIndex >= 0 && stream.Fields[fieldIndex].Type == "TEXT")
                     {
                         _code.AppendLine($"            if ({InputField(suffix, stream.Fields[fieldIndex])}[0] != '\\0') __groups_{suffix}[__g_{suffix}].value[{aggregateIndex}] += 1.0;");
                     }

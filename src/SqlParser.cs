@@ -32,9 +32,9 @@ internal sealed class SqlParser
                 for (var groupIndex = 0; groupIndex < select.GroupBy.Count; groupIndex++)
                     if (!_stream.Fields.Any(field => field.Name.Equals(select.GroupBy[groupIndex], StringComparison.OrdinalIgnoreCase)))
                         Fail($"Unknown GROUP BY field '{select.GroupBy[groupIndex]}'.", select.GroupTokens[groupIndex]);
-                // COUNT(*) is skipped because "*" names no field. Numeric-literal arguments are
-                // not skipped, so COUNT(1) fails here unless a field is named "1".
-                foreach (var item in select.Projection.Where(item => item.Aggregate is not null && !item.IsStar))
+                // COUNT(*) and numeric-literal arguments such as COUNT(1) are skipped, since they
+                // name no field.
+                foreach (var item in select.Projection.Where(item => item.Aggregate is not null && !item.IsStar && item.Tokens[2].Kind is not SqlTokenKind.Number))
                 {
                     var field = _stream.Fields.FirstOrDefault(value => value.Name.Equals(item.Argument, StringComparison.OrdinalIgnoreCase));
                     // Fail always throws, so field is non-null on the next line.

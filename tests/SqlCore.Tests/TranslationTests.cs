@@ -78,4 +78,16 @@ public class TranslationTests
         Assert.Equal([["k", "count_a", "total"], ["a", "2", "30"], ["c", "3", "9"]], Sql.Rows(output));
         Assert.Equal("Unknown field or variable 'MAX'.", Sql.Fails(Select + "MAX(v) > 1;").Message);
     }
+
+    [Fact]
+    public void AggregatesTakeNumericLiterals()
+    {
+        const string Stream = "STREAM s FROM STDIN FORMAT CSV (k TEXT, v REAL);\n";
+
+        var (output, _) = Sql.Run(Stream + "SELECT k, COUNT(1) AS n, SUM(1) AS m, SUM(v) FROM s WHERE v > 0 GROUP BY k ORDER BY k;", "a,1\na,2.5\nb,4\nb,-1\na,0\n");
+
+        Assert.Equal([["k", "n", "m", "sum_v"], ["a", "2", "2", "3.5"], ["b", "1", "1", "4"]], Sql.Rows(output));
+        var diagnostic = Sql.Fails(Stream + "SELECT COUNT(w) FROM s;");
+        Assert.Equal(("Unknown aggregate field 'w'.", 2, 14), (diagnostic.Message, diagnostic.Line, diagnostic.Column));
+    }
 }
