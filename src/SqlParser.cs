@@ -70,8 +70,8 @@ internal sealed class SqlParser
         var start = Take();
         if (_stream is not null) Fail("Only one STREAM declaration is supported.", start);
         var name = ReadIdentifier("Expected stream name.").Text;
-        // Source stays empty for the STDIN form. In the schema-first form the source is any quoted
-        // string; the text STDIN must also be quoted there.
+        // Source stays empty for standard input. In the schema-first form the source is any quoted
+        // string, and a quoted 'STDIN' stands for standard input there.
         var source = string.Empty; string format; bool header;
         IReadOnlyList<SqlField> fields;
         if (Is("("))
@@ -81,6 +81,7 @@ internal sealed class SqlParser
             var sourceToken = Take();
             if (sourceToken.Kind != SqlTokenKind.String) Fail("STREAM FROM requires STDIN or a quoted file path.", sourceToken);
             source = Unquote(sourceToken.Text);
+            if (source.Equals("STDIN", StringComparison.OrdinalIgnoreCase)) source = string.Empty;
             ExpectWord("FORMAT"); format = ReadIdentifier("Expected CSV or TSV format.").Text.ToUpperInvariant(); header = IsWord("HEADER");
             if (header) Advance();
         }

@@ -90,4 +90,12 @@ public class TranslationTests
         var diagnostic = Sql.Fails(Stream + "SELECT COUNT(w) FROM s;");
         Assert.Equal(("Unknown aggregate field 'w'.", 2, 14), (diagnostic.Message, diagnostic.Line, diagnostic.Column));
     }
+
+    [Fact]
+    public void QuotedStdinReadsStandardInput()
+    {
+        var (output, _) = Sql.Run("STREAM s (name TEXT, n INTEGER) FROM 'STDIN' FORMAT TSV;\nSELECT name FROM s WHERE n > 1;", "al\t1\nbo\t2\ncy\t3\n");
+
+        Assert.Equal("name\nbo\ncy\n", output);
+    }
 }
