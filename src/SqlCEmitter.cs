@@ -752,16 +752,18 @@ internal sealed class SqlCEmitter
         return Expression(tokens, stream, aliases, fields, "0");
     }
 
-    private static bool IsNumeric(SqlProjection projection, SqlStream stream)
+    private bool IsNumeric(SqlProjection projection, SqlStream stream)
     {
         if (projection.Aggregate is not null)
         {
             return true;
         }
+        // A single name is a field, else a variable, with Expression's order and '@' rule.
         if (projection.Tokens.Count == 1 && projection.Tokens[0].Kind == SqlTokenKind.Identifier)
         {
-            int field = GetField(stream, projection.Tokens[0].Text);
-            return field >= 0 && IsNumeric(stream.Fields[field].Type);
+            string name = projection.Tokens[0].Text.TrimStart('@');
+            int field = GetField(stream, name);
+            return field >= 0 ? IsNumeric(stream.Fields[field].Type) : _variables.TryGetValue(name, out var variable) && IsNumeric(variable.Type);
         }
         // Outside aggregates and bare field names, any number literal or arithmetic operator marks
         // the column as numeric.

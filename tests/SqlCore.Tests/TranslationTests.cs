@@ -98,4 +98,17 @@ public class TranslationTests
 
         Assert.Equal("name\nbo\ncy\n", output);
     }
+
+    [Fact]
+    public void VariableColumnsKeepTheirType()
+    {
+        var (output, _) = Sql.Run("""
+            STREAM s FROM STDIN FORMAT CSV (name TEXT);
+            DECLARE @rate REAL = 2.5;
+            DECLARE @tag TEXT = 'x';
+            SELECT name, @rate, @tag FROM s;
+            """, "al\nbo\n");
+
+        Assert.Equal([["name", "rate", "tag"], ["al", "2.5", "x"], ["bo", "2.5", "x"]], Sql.Rows(output));
+    }
 }
