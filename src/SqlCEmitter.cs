@@ -765,7 +765,7 @@ internal sealed class SqlCEmitter
             int field = GetField(stream, name);
             return field >= 0 ? IsNumeric(stream.Fields[field].Type) : _variables.TryGetValue(name, out var variable) && IsNumeric(variable.Type);
         }
-        // Outside aggregates and bare field names, any number literal or arithmetic operator marks
+        // Outside aggregates and bare names, any number literal or arithmetic operator marks
         // the column as numeric.
         return projection.Tokens.Any(token => token.Kind == SqlTokenKind.Number) ||
                projection.Tokens.Any(token => token.Text is "+" or "-" or "*" or "/");
