@@ -1,4 +1,4 @@
--- Units sold and takings by region, from the sample sales read on standard input.
+-- Lines, units sold and top price by region, from the sample sales read on standard input.
 STREAM sales FROM STDIN FORMAT CSV HEADER (region TEXT, product TEXT, units INTEGER, price REAL);
 DECLARE @title TEXT = 'Sales by region';
 PRINT @title;
