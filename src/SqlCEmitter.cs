@@ -31,10 +31,10 @@ internal sealed class SqlCEmitter
     
     private bool UsesCsv => _selects.Any(select => select.Output == "CSV");
     /// <summary>
-    /// string.h is needed for strcmp in text group keys, for string comparisons in WHERE, and for
-    /// sorting by a text column.
+    /// string.h is needed for strcmp in text group keys, for string comparisons in WHERE or with a
+    /// TEXT variable, and for sorting by a text column.
     /// </summary>
-    private bool UsesStringFunctions => _selects.Any(select =>
+    private bool UsesStringFunctions => _program.Variables.Any(variable => variable.Type == "TEXT") || _selects.Any(select =>
         select.GroupBy.Any(name => !IsNumeric(_program.Stream!.Fields[GetField(_program.Stream!, name)].Type)) ||
         HasStringComparison(select.Where) ||
         select.OrderBy is not null &&
@@ -48,13 +48,13 @@ internal sealed class SqlCEmitter
         {
             _code.AppendLine("#include <stdio.h>");
         }
+        if (UsesStringFunctions)
+        {
+            _code.AppendLine("#include <string.h>");
+        }
         if (_selects.Count > 0)
         {
             _code.AppendLine("#include <stdlib.h>");
-            if (UsesStringFunctions)
-            {
-                _code.AppendLine("#include <string.h>");
-            }
             _code.AppendLine();
             // The splitter works in place: it writes terminators into the line buffer and points
             // each fields slot into it. A doubled quote inside a quoted section becomes one quote,
@@ -652,6 +652,18 @@ internal sealed class SqlCEmitter
     private string Expression(IReadOnlyList<SqlToken> tokens, SqlStream? stream, IReadOnlyDictionary<string, string>? aliases, string? fields = null, string? suffix = null)
     {
         var builder = new StringBuilder();
+        // NOT binds looser than comparisons, as in SQL: its operand is wrapped in parentheses that
+        // close at the next AND or OR, or at the end of its group.
+        var negations = new Stack<int>();
+        int depth = 0;
+        void CloseNegations()
+        {
+            while (negations.TryPeek(out int open) && open == depth)
+            {
+                builder.Append(')');
+                negations.Pop();
+            }
+        }
         for (int index = 0; index < tokens.Count; index++)
         {
             var token = tokens[index];
@@ -663,21 +675,33 @@ internal sealed class SqlCEmitter
             }
             if (token.Kind != SqlTokenKind.Identifier)
             {
+                if (text == "(")
+                {
+                    depth++;
+                }
+                else if (text == ")")
+                {
+                    CloseNegations();
+                    depth--;
+                }
                 // SQL = and <> become C == and !=, and other symbols pass through unchanged.
                 builder.Append(text switch { "=" => "==", "<>" => "!=", _ => text });
                 continue;
             }
             if (text.Equals("AND", StringComparison.OrdinalIgnoreCase))
             {
+                CloseNegations();
                 builder.Append(" && ");
             }
             else if (text.Equals("OR", StringComparison.OrdinalIgnoreCase))
             {
+                CloseNegations();
                 builder.Append(" || ");
             }
             else if (text.Equals("NOT", StringComparison.OrdinalIgnoreCase))
             {
-                builder.Append('!');
+                builder.Append("!(");
+                negations.Push(depth);
             }
             else if (aliases is not null && index + 3 < tokens.Count && tokens[index + 1].Text == "(" &&
                      aliases.TryGetValue(string.Concat(tokens.Skip(index).Take(4).Select(item => item.Text)), out var aggregate))
@@ -721,7 +745,18 @@ internal sealed class SqlCEmitter
                 }
                 if (_variables.TryGetValue(name, out var variable))
                 {
-                    builder.Append(CName(variable.Name));
+                    // A TEXT variable is a char array as well, so its comparison with a string
+                    // literal becomes a strcmp call in the same way.
+                    if (variable.Type == "TEXT" && index + 2 < tokens.Count && tokens[index + 2].Kind == SqlTokenKind.String &&
+                        tokens[index + 1].Text is "=" or "<>" or "!=")
+                    {
+                        builder.Append($"(strcmp({CName(variable.Name)}, {CString(Unquote(tokens[index + 2].Text))}) {(tokens[index + 1].Text == "=" ? "==" : "!=")} 0)");
+                        index += 2;
+                    }
+                    else
+                    {
+                        builder.Append(CName(variable.Name));
+                    }
                 }
                 else
                 {
@@ -729,6 +764,7 @@ internal sealed class SqlCEmitter
                 }
             }
         }
+        builder.Append(')', negations.Count);
         return builder.ToString();
     }
 

@@ -22,6 +22,7 @@ public class TranslationTests
             DECLARE @label TEXT = 'start';
             DECLARE @total REAL;
             PRINT @label;
+            IF @label = 'start' THEN PRINT 'same'; END IF;
             WHILE @i < 3 DO
               SET @i = @i + 1;
               SET @total = @total + @i * 1.5;
@@ -32,7 +33,7 @@ public class TranslationTests
             PRINT @total;
             """);
 
-        Assert.Equal("start\n1\ntwo\n3\ndone\n9\n", output);
+        Assert.Equal("start\nsame\n1\ntwo\n3\ndone\n9\n", output);
     }
 
     [Fact]
@@ -61,9 +62,10 @@ public class TranslationTests
             PRINT 'ne'; SELECT a FROM s WHERE a != 3 TO STDOUT FORMAT TSV;
             PRINT 'ltgt'; SELECT a FROM s WHERE a <> 3 TO STDOUT FORMAT TSV;
             PRINT 'eq'; SELECT a FROM s WHERE a == 3 TO STDOUT FORMAT TSV;
+            PRINT 'not'; SELECT a FROM s WHERE NOT a = 3 AND (a > 1 AND NOT a > 4) TO STDOUT FORMAT TSV;
             """, "", ("rows.csv", "1\n2\n3\n4\n5\n"));
 
-        Assert.Equal("ge 3 4 5 le 1 2 3 ne 1 2 4 5 ltgt 1 2 4 5 eq 3", string.Join(' ', Sql.Rows(output).Select(row => row[0])));
+        Assert.Equal("ge 3 4 5 le 1 2 3 ne 1 2 4 5 ltgt 1 2 4 5 eq 3 not 2 4", string.Join(' ', Sql.Rows(output).Select(row => row[0])));
         var diagnostic = Sql.Fails("STREAM s FROM STDIN FORMAT CSV (a INTEGER);\nSELECT a FROM s WHERE a # 3;");
         Assert.Equal(("Unexpected character '#'.", 2, 25), (diagnostic.Message, diagnostic.Line, diagnostic.Column));
     }
