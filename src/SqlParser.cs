@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using LanguageCore;
 
@@ -46,9 +47,9 @@ internal sealed class SqlParser
                         Fail($"{item.Aggregate} requires a numeric field.", item.Tokens[2]);
                 }
             }
-        // The stream is non-null here only if a SELECT checked it; a script with no STREAM and no
-        // SELECT reaches this point with a null stream behind the null-forgiving operator.
-        return new(_stream!, _variables, statements);
+        // The stream is non-null here if a SELECT checked it; a script with no STREAM and no SELECT
+        // reaches this point with a null stream.
+        return new(_stream, _variables, statements);
     }
 
     private SqlStatement ParseStatement()
@@ -449,6 +450,7 @@ internal sealed class SqlParser
         _ => [statement]
     });
 
+    [DoesNotReturn]
     private static void Fail(string message, SqlToken token) => throw new LanguageSyntaxException(new(message, token.Line, token.Column, "Error"));
 
     private static IReadOnlyList<SqlToken> Lex(string source)

@@ -7,7 +7,7 @@ namespace SqlCore;
 sealed record SqlProjection(
     string Expression,
     string Alias,
-    string Aggregate,
-    string Argument,
+    string? Aggregate,
+    string? Argument,
     bool IsStar,
     IReadOnlyList<SqlToken> Tokens);

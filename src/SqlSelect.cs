@@ -12,7 +12,7 @@ sealed record SqlSelect(
     IReadOnlyList<string> GroupBy,
     IReadOnlyList<SqlToken> GroupTokens,
     IReadOnlyList<SqlToken> Having,
-    string OrderBy,
+    string? OrderBy,
     bool Descending,
     int? Limit,
     string   Output,
