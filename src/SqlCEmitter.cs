@@ -112,7 +112,7 @@ internal sealed class SqlCEmitter
 
         foreach (var (select, index) in _selects.Select((select, index) => (select, index)))
         {
-            int fieldCount = select.Projection.Count;
+            int columnCount = select.Projection.Count;
             string suffix = index.ToString(System.Globalization.CultureInfo.InvariantCulture);
             SqlStream stream = _program.Stream ?? throw new InvalidOperationException("The validated SQL stream is missing.");
             _code.AppendLine($"struct __sql_input_{suffix}");
@@ -130,7 +130,7 @@ internal sealed class SqlCEmitter
             _code.AppendLine("};");
             // Each result row keeps both the printed text and a numeric copy. Sorting uses the
             // number, and output always prints the text.
-            _code.AppendLine($"struct __sql_result_{suffix} {{ char value[{fieldCount}][{FieldWidth}]; double number[{fieldCount}]; }};");
+            _code.AppendLine($"struct __sql_result_{suffix} {{ char value[{columnCount}][{FieldWidth}]; double number[{columnCount}]; }};");
             if (select.OrderBy is not null)
             {
                 EmitComparator(select, suffix);
