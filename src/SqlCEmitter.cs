@@ -28,7 +28,7 @@ internal sealed class SqlCEmitter
     /// stdio.h is also needed when TEXT variables exist, because their assignments use snprintf.
     /// </summary>
     private bool UsesStdio => _selects.Count > 0 || _program.Variables.Any(variable => variable.Type == "TEXT");
-    
+
     private bool UsesCsv => _selects.Any(select => select.Output == "CSV");
     /// <summary>
     /// string.h is needed for strcmp in text group keys, for string comparisons in WHERE or with a

@@ -15,5 +15,5 @@ sealed record SqlSelect(
     string? OrderBy,
     bool Descending,
     int? Limit,
-    string   Output,
-    bool     OutputHeader) : SqlStatement;
+    string Output,
+    bool OutputHeader) : SqlStatement;
