@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using LanguageCore;
@@ -11,7 +12,7 @@ internal sealed class SqlCEmitter
     private readonly Dictionary<string, SqlVariable> _variables;
     private const int Capacity = 4096;
     private const int FieldWidth = 256;
-    private SqlProgram _program;
+    private readonly SqlProgram _program;
 
     public SqlCEmitter(SqlProgram program)
     {
@@ -113,7 +114,7 @@ internal sealed class SqlCEmitter
         foreach (var (select, index) in _selects.Select((select, index) => (select, index)))
         {
             int columnCount = select.Projection.Count;
-            string suffix = index.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string suffix = index.ToString(CultureInfo.InvariantCulture);
             SqlStream stream = _program.Stream ?? throw new InvalidOperationException("The validated SQL stream is missing.");
             _code.AppendLine($"struct __sql_input_{suffix}");
             _code.AppendLine("{");
@@ -277,7 +278,7 @@ internal sealed class SqlCEmitter
         // The suffix must match the one chosen during Generate, so it is looked up from the same
         // list.
         int index = _selects.IndexOf(select);
-        string suffix = index.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        string suffix = index.ToString(CultureInfo.InvariantCulture);
         int aggregateCount = select.Projection.Count(item => item.Aggregate is not null);
         bool grouped = select.GroupBy.Count > 0 || aggregateCount > 0;
         _code.AppendLine("    {");
@@ -640,7 +641,7 @@ internal sealed class SqlCEmitter
             return "0.0";
         }
         // A numeric literal argument is passed through unchanged, so SUM(1) yields the row count.
-        if (double.TryParse(projection.Argument, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+        if (double.TryParse(projection.Argument, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             return projection.Argument;
         }
