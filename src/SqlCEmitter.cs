@@ -725,22 +725,7 @@ internal sealed class SqlCEmitter
                     int fieldIndex = GetField(stream, name);
                     if (fieldIndex >= 0)
                     {
-                        string input = InputField(suffix ?? "0", stream.Fields[fieldIndex]);
-                        // A field compared to a string literal with =, <> or != is rewritten as a
-                        // strcmp call. C == on char arrays would compare addresses. The three
-                        // tokens are consumed together, so the loop skips the operator and the
-                        // literal.
-                        if (index + 2 < tokens.Count && tokens[index + 2].Kind == SqlTokenKind.String &&
-                            tokens[index + 1].Text is "=" or "<>" or "!=")
-                        {
-                            string comparison = tokens[index + 1].Text == "=" ? "==" : "!=";
-                            builder.Append($"(strcmp({input}, {CString(Unquote(tokens[index + 2].Text))}) {comparison} 0)");
-                            index += 2;
-                        }
-                        else
-                        {
-                            builder.Append(input);
-                        }
+                        builder.Append(TextComparison(InputField(suffix ?? "0", stream.Fields[fieldIndex]), tokens, ref index));
                         continue;
                     }
                 }
@@ -748,16 +733,7 @@ internal sealed class SqlCEmitter
                 {
                     // A TEXT variable is a char array as well, so its comparison with a string
                     // literal becomes a strcmp call in the same way.
-                    if (variable.Type == "TEXT" && index + 2 < tokens.Count && tokens[index + 2].Kind == SqlTokenKind.String &&
-                        tokens[index + 1].Text is "=" or "<>" or "!=")
-                    {
-                        builder.Append($"(strcmp({CName(variable.Name)}, {CString(Unquote(tokens[index + 2].Text))}) {(tokens[index + 1].Text == "=" ? "==" : "!=")} 0)");
-                        index += 2;
-                    }
-                    else
-                    {
-                        builder.Append(CName(variable.Name));
-                    }
+                    builder.Append(variable.Type == "TEXT" ? TextComparison(CName(variable.Name), tokens, ref index) : CName(variable.Name));
                 }
                 else
                 {
@@ -767,6 +743,22 @@ internal sealed class SqlCEmitter
         }
         builder.Append(')', negations.Count);
         return builder.ToString();
+    }
+
+    /// <summary>
+    /// A field or TEXT variable compared to a string literal with =, <> or != is rewritten as a
+    /// strcmp call. C == on char arrays would compare addresses. The three tokens are consumed
+    /// together, so index moves past the operator and the literal; otherwise the name stands alone.
+    /// </summary>
+    private static string TextComparison(string input, IReadOnlyList<SqlToken> tokens, ref int index)
+    {
+        if (index + 2 >= tokens.Count || tokens[index + 2].Kind != SqlTokenKind.String || tokens[index + 1].Text is not ("=" or "<>" or "!="))
+        {
+            return input;
+        }
+        string comparison = tokens[index + 1].Text == "=" ? "==" : "!=";
+        index += 2;
+        return $"(strcmp({input}, {CString(Unquote(tokens[index].Text))}) {comparison} 0)";
     }
 
     /// <summary>
